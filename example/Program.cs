@@ -19,7 +19,7 @@ void Talk(Hero hero)
 }
 
 Talk(stranger);
-for (int day = 1; day <= 12; day++)
+for (int day = 1; day <= 24; day++)
 {
     if (3 == day)
     {
