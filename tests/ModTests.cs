@@ -16,7 +16,7 @@ namespace PregnancyControl.Tests;
 /// </summary>
 public class ModTests : IDisposable
 {
-    private static readonly PropertyInfo[] s_settings = typeof(Config).GetProperties(BindingFlags.Instance | BindingFlags.Public);
+    private static readonly PropertyInfo[] m_settings = typeof(Config).GetProperties(BindingFlags.Instance | BindingFlags.Public);
     private readonly Dictionary<string, object> m_shippedSettings;
 
     static ModTests()
@@ -26,7 +26,7 @@ public class ModTests : IDisposable
 
     public ModTests()
     {
-        m_shippedSettings = s_settings.ToDictionary(setting => setting.Name, setting => setting.GetValue(Config.Instance));
+        m_shippedSettings = m_settings.ToDictionary(setting => setting.Name, setting => setting.GetValue(Config.Instance));
         Config.Instance.EnableDefaultPregnancySystem = false;
         Config.Instance.PrenancyProbability = 1;
         Config.Instance.MinSexDelayTime = Config.Instance.MinPrenancyDelayTime = 1;
@@ -35,7 +35,7 @@ public class ModTests : IDisposable
 
     public void Dispose()
     {
-        foreach (PropertyInfo setting in s_settings)
+        foreach (PropertyInfo setting in m_settings)
         {
             setting.SetValue(Config.Instance, m_shippedSettings[setting.Name]);
         }
