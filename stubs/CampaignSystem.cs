@@ -32,7 +32,7 @@ namespace TaleWorlds.CampaignSystem
         public bool IsFemale { get; }
         public bool IsPrisoner { get; set; }
         public bool IsPregnant { get; set; }
-        public bool IsDead { get; set; }
+        public bool IsDead { get; }
         public Hero Spouse { get; private set; }
         public bool IsHumanPlayerCharacter => this == MainHero;
     }
