@@ -82,7 +82,7 @@ public class RefreshSpouseVisitsPatch
         // Removes every visit in which either spouse is the human player; a null spouse on one
         // side does not exclude the visit.
         object removeNum = listRemoveAllMethod.Invoke(spouseVisitList, new object[] {predicateFunc} );
-        Utillty.DebugDisplayMessage("RefreshSpouseVisitsPatch:_removeMainHeroInSpouseVisits Success! Delete Nums : " + removeNum.ToString());
+        Utility.DebugDisplayMessage("RefreshSpouseVisitsPatch:_removeMainHeroInSpouseVisits Success! Delete Nums : " + removeNum.ToString());
 
     }
 }
@@ -254,7 +254,7 @@ public class SexBehavior : CampaignBehaviorBase
             m_spouseEnableSexTimeMap.Add(spouse, enableSexTime);
         }
 
-        Utillty.DebugDisplayMessage("SexBehavior:_recordSexEnableTime Success! enableSexTime : " + m_spouseEnableSexTimeMap[spouse].ToString());
+        Utility.DebugDisplayMessage("SexBehavior:_recordSexEnableTime Success! enableSexTime : " + m_spouseEnableSexTimeMap[spouse].ToString());
     }
 
     private bool _isCurrentSexEnable(Hero spouse)
@@ -299,7 +299,7 @@ public class SexBehavior : CampaignBehaviorBase
             m_spousePregnantTimeMap.Add(heroTarget, pregnantTime);
         }
 
-        Utillty.DebugDisplayMessage("SexBehavior:_recordPregnantTime Success! pregnantTime : " + m_spousePregnantTimeMap[heroTarget].ToString());
+        Utility.DebugDisplayMessage("SexBehavior:_recordPregnantTime Success! pregnantTime : " + m_spousePregnantTimeMap[heroTarget].ToString());
     }
 
     private void _checkNewPregnancies()
@@ -329,7 +329,7 @@ public class SexBehavior : CampaignBehaviorBase
             // Removed even when no pregnancy was applied, so a skipped schedule is dropped rather
             // than retried.
             m_spousePregnantTimeMap.Remove(eHero);
-            Utillty.DebugDisplayMessage("SexBehavior:_checkNewPregnancies Remove! Hero : " + eHero.Name.ToString());
+            Utility.DebugDisplayMessage("SexBehavior:_checkNewPregnancies Remove! Hero : " + eHero.Name.ToString());
         }
     }
 

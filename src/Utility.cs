@@ -4,7 +4,7 @@ using TaleWorlds.Library;
 
 namespace PregnancyControl;
 
-public static class Utillty
+public static class Utility
 {
     /// <summary>
     /// Shows a message in the game's message log; debug builds only.
