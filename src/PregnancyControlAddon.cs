@@ -176,8 +176,7 @@ public class SexBehavior : CampaignBehaviorBase
     {
         Hero heroTarget = Hero.OneToOneConversationHero;
         // 使用text获取不到文本，这里选用textobject来获取文本内容
-        TextObject txtObject = TextObject.Empty;
-        txtObject = new TextObject("{=pcm_sex_ask_1}I want to have sex with you.");
+        TextObject txtObject = new TextObject("{=pcm_sex_ask_1}I want to have sex with you.");
         MBTextManager.SetTextVariable("SEXY_ASK", txtObject.ToString());
 
         // The option is shown only when talking to the player's own spouse and that spouse is not
