@@ -347,7 +347,7 @@ public class SexBehavior : CampaignBehaviorBase
         }
 
         // 这里类型是PregnancyCampaignBehavior.Pregnancy
-        System.Collections.IEnumerable pregnancyList = (System.Collections.ICollection)m_heroPregnanciesField.GetValue(pregnancyBehavior);
+        System.Collections.IEnumerable pregnancyList = (System.Collections.IEnumerable)m_heroPregnanciesField.GetValue(pregnancyBehavior);
         if (null == pregnancyList)
         {
             return false;
